@@ -83,7 +83,7 @@ namespace valmetra.EML
                         if (part != null)
                             contentId = part.ContentId;
 
-                        part.ContentObject.DecodeTo(memoryStream, new CancellationToken(false));
+                        part.Content.DecodeTo(memoryStream, new CancellationToken(false));
                         dynamic dynPart = part;
                         string fileName;
                         if (string.IsNullOrWhiteSpace(((MimeEntity) part)?.ContentDisposition?.FileName))
