@@ -84,6 +84,7 @@ namespace valmetra.EML
                             contentId = part.ContentId;
 
                         part.Content.DecodeTo(memoryStream, new CancellationToken(false));
+                        memoryStream.Position = 0;
                         dynamic dynPart = part;
                         string fileName;
                         if (string.IsNullOrWhiteSpace(((MimeEntity) part)?.ContentDisposition?.FileName))

@@ -83,6 +83,9 @@ namespace valmetra.EML.Tests
             var attachment = message.Attachments.Single();
             Assert.Equal("logo.png", attachment.Name);
             Assert.Equal("logo@example.com", attachment.ContentId);
+            var content = new MemoryStream();
+            attachment.ContentStream.CopyTo(content);
+            Assert.Equal(new byte[] { 1, 2, 3, 4 }, content.ToArray());
         }
     }
 }
