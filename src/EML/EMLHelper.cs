@@ -18,11 +18,11 @@ namespace valmetra.EML
                 var senderAdress = "";
                 var emailDate = DateTime.Now.ToFileTimeUtc().ToString();
 
-                if (parsedMessageFromFile.From.Count == 0 && parsedMessageFromFile.Sender.Address != "")
+                if (parsedMessageFromFile.From.Count == 0 && parsedMessageFromFile.Sender != null && parsedMessageFromFile.Sender.Address != "")
                 {
                     senderAdress = parsedMessageFromFile.Sender.Address;
                 }
-                else
+                else if (parsedMessageFromFile.From.Count != 0)
                 {
                     senderAdress = parsedMessageFromFile.From.Mailboxes.First().Address;
                 }
@@ -30,7 +30,7 @@ namespace valmetra.EML
                 var spamDate = parsedMessageFromFile.Date.ToUniversalTime();
                 if (spamDate > DateTime.MinValue.ToUniversalTime())
                 {
-                    emailDate = parsedMessageFromFile.Date.DateTime.ToFileTimeUtc().ToString();
+                    emailDate = parsedMessageFromFile.Date.UtcDateTime.ToFileTimeUtc().ToString();
                 }
 
                 var toAdress = string.Empty;
@@ -42,9 +42,10 @@ namespace valmetra.EML
                 MailMessage returnMailMessage;
                 if (toAdress != string.Empty)
                 {
-                    returnMailMessage = new MailMessage(senderAdress, toAdress)
+                    returnMailMessage = new MailMessage()
                     {
-                        Headers = { { "Date", emailDate } }
+                        Headers = { { "Date", emailDate } },
+                        To = { toAdress }
                     };
                 }
                 else
@@ -53,11 +54,13 @@ namespace valmetra.EML
                     {
                         Headers = {{"Date", emailDate}}
                     };
-                    returnMailMessage.From = new MailAddress(senderAdress);
+                    if (senderAdress != string.Empty)
+                        returnMailMessage.From = new MailAddress(senderAdress);
                 }
 
                 returnMailMessage.Subject = parsedMessageFromFile.Subject;
-                returnMailMessage.From = new MailAddress(senderAdress);
+                if (senderAdress != string.Empty)
+                    returnMailMessage.From = new MailAddress(senderAdress);
 
                 ParseBodyFromMailObject(parsedMessageFromFile, returnMailMessage);
                 SetMailMessageCc(parsedMessageFromFile, returnMailMessage);

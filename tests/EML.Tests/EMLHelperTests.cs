@@ -33,7 +33,7 @@ namespace valmetra.EML.Tests
             Assert.Equal("Plain body", message.Body.Trim());
             Assert.False(message.IsBodyHtml);
             var date = new DateTimeOffset(2026, 12, 10, 9, 30, 0, TimeSpan.FromHours(2));
-            Assert.Equal(date.DateTime.ToFileTimeUtc().ToString(), message.Headers["Date"]);
+            Assert.Equal(date.UtcDateTime.ToFileTimeUtc().ToString(), message.Headers["Date"]);
         }
 
         [Fact]
@@ -86,6 +86,11 @@ namespace valmetra.EML.Tests
             var content = new MemoryStream();
             attachment.ContentStream.CopyTo(content);
             Assert.Equal(new byte[] { 1, 2, 3, 4 }, content.ToArray());
+
+            var unsent = new EMLHelper().ParseMailmessageFromStream(new MemoryStream(Encoding.ASCII.GetBytes("To: bob@example.com\r\n\r\nDraft\r\n")));
+
+            Assert.Null(unsent.From);
+            Assert.Equal("bob@example.com", unsent.To.Single().Address);
         }
     }
 }
