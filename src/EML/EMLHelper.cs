@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Mail;
-using System.Threading;
 using MimeKit;
 
 namespace valmetra.EML
@@ -14,7 +13,7 @@ namespace valmetra.EML
         {
             using (stream)
             {
-                var parsedMessageFromFile = MimeMessage.Load(stream, new CancellationToken(false));
+                var parsedMessageFromFile = MimeMessage.Load(stream);
                 var senderAdress = "";
                 var emailDate = DateTime.Now.ToFileTimeUtc().ToString();
 
@@ -86,7 +85,7 @@ namespace valmetra.EML
                         if (part != null)
                             contentId = part.ContentId;
 
-                        part.Content.DecodeTo(memoryStream, new CancellationToken(false));
+                        part.Content.DecodeTo(memoryStream);
                         memoryStream.Position = 0;
                         dynamic dynPart = part;
                         string fileName;
