@@ -33,7 +33,7 @@ namespace valmetra.EML
                 }
 
                 var toAdress = string.Empty;
-                if ((parsedMessageFromFile.To.Count != 0))
+                if (parsedMessageFromFile.To.Count != 0)
                 {
                     toAdress = string.Join(",", parsedMessageFromFile.To.Mailboxes.Select(address => address.Address));
                 }
@@ -89,7 +89,7 @@ namespace valmetra.EML
                         memoryStream.Position = 0;
                         dynamic dynPart = part;
                         string fileName;
-                        if (string.IsNullOrWhiteSpace(((MimeEntity) part)?.ContentDisposition?.FileName))
+                        if (string.IsNullOrWhiteSpace(part.ContentDisposition?.FileName))
                         {
                             try
                             {
@@ -102,7 +102,7 @@ namespace valmetra.EML
                         }
                         else
                         {
-                            fileName = ((MimeEntity) part).ContentDisposition.FileName;
+                            fileName = part.ContentDisposition.FileName;
                         }
 
                         var attachment = new Attachment(memoryStream, fileName);
