@@ -26,8 +26,8 @@ namespace valmetra.EML
                     senderAdress = parsedMessageFromFile.From.Mailboxes.First().Address;
                 }
 
-                var spamDate = parsedMessageFromFile.Date.ToUniversalTime();
-                if (spamDate > DateTime.MinValue.ToUniversalTime())
+                var messageDate = parsedMessageFromFile.Date.ToUniversalTime();
+                if (messageDate > DateTime.MinValue.ToUniversalTime())
                 {
                     emailDate = parsedMessageFromFile.Date.UtcDateTime.ToFileTimeUtc().ToString();
                 }
