@@ -53,8 +53,6 @@ namespace valmetra.EML
                     {
                         Headers = {{"Date", emailDate}}
                     };
-                    if (senderAdress != string.Empty)
-                        returnMailMessage.From = new MailAddress(senderAdress);
                 }
 
                 returnMailMessage.Subject = parsedMessageFromFile.Subject;
